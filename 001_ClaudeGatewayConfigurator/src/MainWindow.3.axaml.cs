@@ -682,4 +682,58 @@ public sealed partial class MainWindow : Window {
     // so an element named after this point would fail.
     nameScope.Complete();
   }
+
+  /// <summary>
+  /// Stands where the XAML loader would: BuildLayout creates and names every control.
+  /// </summary>
+  private void InitializeComponent(bool loadXaml) => BuildLayout();
+
+  // The named controls, each found in the name scope that BuildLayout attaches to the window.
+  private TextBox ApiKeyText => this.Get<TextBox>(nameof(ApiKeyText));
+  private TextBox BaseUrlText => this.Get<TextBox>(nameof(BaseUrlText));
+  private TextBox McpNameText => this.Get<TextBox>(nameof(McpNameText));
+  private TextBox McpUrlText => this.Get<TextBox>(nameof(McpUrlText));
+  private TextBox HistorySourceText => this.Get<TextBox>(nameof(HistorySourceText));
+  private TextBox HistoryTargetText => this.Get<TextBox>(nameof(HistoryTargetText));
+  private TextBox HistoryResultText => this.Get<TextBox>(nameof(HistoryResultText));
+  private TextBlock StatusText => this.Get<TextBlock>(nameof(StatusText));
+  private TextBlock ConnectionTitle => this.Get<TextBlock>(nameof(ConnectionTitle));
+  private TextBlock ConnectionSubtitle => this.Get<TextBlock>(nameof(ConnectionSubtitle));
+  private TextBlock ConnectionBadge => this.Get<TextBlock>(nameof(ConnectionBadge));
+  private TextBlock ReviewText => this.Get<TextBlock>(nameof(ReviewText));
+  private TextBlock FolderSubtitle => this.Get<TextBlock>(nameof(FolderSubtitle));
+  private TextBlock HistoryPreviewText => this.Get<TextBlock>(nameof(HistoryPreviewText));
+  private TextBlock ImportHistorySubtitle => this.Get<TextBlock>(nameof(ImportHistorySubtitle));
+  private Ellipse ConnectionDot => this.Get<Ellipse>(nameof(ConnectionDot));
+  private Button ApplyButton => this.Get<Button>(nameof(ApplyButton));
+  private Button DisconnectAllButton => this.Get<Button>(nameof(DisconnectAllButton));
+  private Button TestButton => this.Get<Button>(nameof(TestButton));
+  private Button RestartButton => this.Get<Button>(nameof(RestartButton));
+  private Button RevealButton => this.Get<Button>(nameof(RevealButton));
+  private Button LangToggleButton => this.Get<Button>(nameof(LangToggleButton));
+  private Button ImportHistoryNowButton => this.Get<Button>(nameof(ImportHistoryNowButton));
+  private Button NavConnect => this.Get<Button>(nameof(NavConnect));
+  private Button NavHistory => this.Get<Button>(nameof(NavHistory));
+  private Button NavOptions => this.Get<Button>(nameof(NavOptions));
+  private Button NavHelp => this.Get<Button>(nameof(NavHelp));
+  private ToggleButton DesktopTargetToggle => this.Get<ToggleButton>(nameof(DesktopTargetToggle));
+  private ToggleButton CodexTargetToggle => this.Get<ToggleButton>(nameof(CodexTargetToggle));
+  private ToggleButton CliTargetToggle => this.Get<ToggleButton>(nameof(CliTargetToggle));
+  private ToggleButton CursorTargetToggle => this.Get<ToggleButton>(nameof(CursorTargetToggle));
+  private ToggleButton AntigravityTargetToggle => this.Get<ToggleButton>(nameof(AntigravityTargetToggle));
+  private ToggleButton OpenCodeTargetToggle => this.Get<ToggleButton>(nameof(OpenCodeTargetToggle));
+  private ToggleButton HermesTargetToggle => this.Get<ToggleButton>(nameof(HermesTargetToggle));
+  private ToggleButton McpTargetToggle => this.Get<ToggleButton>(nameof(McpTargetToggle));
+  private ToggleSwitch DeveloperToggle => this.Get<ToggleSwitch>(nameof(DeveloperToggle));
+  private ToggleSwitch FolderToggle => this.Get<ToggleSwitch>(nameof(FolderToggle));
+  private ToggleSwitch ImportHistoryToggle => this.Get<ToggleSwitch>(nameof(ImportHistoryToggle));
+  private ComboBox DefaultModelCombo => this.Get<ComboBox>(nameof(DefaultModelCombo));
+  private StackPanel ConnectPage => this.Get<StackPanel>(nameof(ConnectPage));
+  private StackPanel HistoryPage => this.Get<StackPanel>(nameof(HistoryPage));
+  private StackPanel OptionsPage => this.Get<StackPanel>(nameof(OptionsPage));
+  private StackPanel HelpPage => this.Get<StackPanel>(nameof(HelpPage));
+  private StackPanel EditorPanel => this.Get<StackPanel>(nameof(EditorPanel));
+  private ScrollViewer PageScroll => this.Get<ScrollViewer>(nameof(PageScroll));
+  private Border StatusPanel => this.Get<Border>(nameof(StatusPanel));
+  private ProgressBar BusyProgress => this.Get<ProgressBar>(nameof(BusyProgress));
 }

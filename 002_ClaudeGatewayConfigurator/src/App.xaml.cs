@@ -1,14 +1,41 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
 using ClaudeGatewayConfigurator.Services;
 
 namespace ClaudeGatewayConfigurator;
 
 public partial class App : Application
 {
-    protected override void OnStartup(StartupEventArgs e)
+    private IClassicDesktopStyleApplicationLifetime? _desktop;
+
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    /// <summary>
+    /// The arguments, ShutdownMode and Shutdown(code) come from the classic desktop lifetime.
+    /// OnStartup runs once its main loop has started, so Shutdown ends the loop and its code is
+    /// the process exit code. Without that lifetime (the headless tests) nothing is started.
+    /// </summary>
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            _desktop = desktop;
+            Dispatcher.UIThread.Post(() => OnStartup(desktop));
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    private ShutdownMode ShutdownMode { set => _desktop!.ShutdownMode = value; }
+
+    private void Shutdown(int exitCode = 0) => _desktop!.Shutdown(exitCode);
+
+    private void OnStartup(IClassicDesktopStyleApplicationLifetime e)
     {
         if (e.Args.Contains("--self-test", StringComparer.OrdinalIgnoreCase))
         {
@@ -18,7 +45,7 @@ public partial class App : Application
                 ?? Path.Combine(Environment.CurrentDirectory, "self-test.log");
             try
             {
-                SelfTestRunner.RunAsync(output).GetAwaiter().GetResult();
+                MacSelfTestRunner.RunAsync(output).GetAwaiter().GetResult();
                 Shutdown();
             }
             catch (Exception error)
@@ -42,8 +69,8 @@ public partial class App : Application
             {
                 var service = new ClaudeConfigurationService(
                     ConfigurationPaths.CreateDefault(),
-                    new WindowsUserEnvironment(),
-                    new WindowsClaudePolicyStore());
+                    new MacUserEnvironment(),
+                    new NoopClaudePolicyStore());
                 // If both --deactivate and --apply are given, deactivation wins and the apply
                 // arguments are ignored.
                 if (e.Args.Contains("--deactivate", StringComparer.OrdinalIgnoreCase))
@@ -64,11 +91,11 @@ public partial class App : Application
                 }
                 if (configuration.ClaudeCodeEnabled)
                 {
-                    new WindowsIntegrationService().EnsureVsCodeClaudeCodeExtensionAsync().GetAwaiter().GetResult();
+                    new MacIntegrationService().EnsureVsCodeClaudeCodeExtensionAsync().GetAwaiter().GetResult();
                 }
                 if (configuration.AntigravityEnabled)
                 {
-                    new WindowsIntegrationService().EnsureAntigravityClaudeCodeExtensionAsync().GetAwaiter().GetResult();
+                    new MacIntegrationService().EnsureAntigravityClaudeCodeExtensionAsync().GetAwaiter().GetResult();
                 }
                 service.ApplyAsync(configuration).GetAwaiter().GetResult();
                 // Reading the targets back catches writes that did not stick. The settings are
@@ -94,7 +121,6 @@ public partial class App : Application
         if (renderOutput is not null)
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            base.OnStartup(e);
             var output = renderOutput["--render=".Length..].Trim('"');
             try
             {
@@ -109,7 +135,6 @@ public partial class App : Application
             }
             return;
         }
-        base.OnStartup(e);
         var window = new MainWindow();
         window.Show();
     }

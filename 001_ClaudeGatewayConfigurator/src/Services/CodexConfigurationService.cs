@@ -38,6 +38,12 @@ public sealed class CodexConfigurationService
     }
 
     public bool WasEnabled() => LoadState().Enabled;
+    public bool WasGatewayEnabled() => throw new NotImplementedException(); // SKELETON
+    public bool WasMcpEnabled() => throw new NotImplementedException(); // SKELETON
+    public Models.McpServerConfiguration? GetMcpConfiguration() => throw new NotImplementedException(); // SKELETON
+    public bool HasResidualConfiguration() => throw new NotImplementedException(); // SKELETON
+    public bool IsConfigured(string expectedBaseUrl, bool gatewayEnabled, Models.McpServerConfiguration? mcp) => throw new NotImplementedException(); // SKELETON
+    public Task ApplyAsync(string baseUrl, string apiKey, string model, bool configureGateway, Models.McpServerConfiguration? mcp) => throw new NotImplementedException(); // SKELETON
 
     public bool IsConfigured(string expectedBaseUrl)
     {

@@ -11,4 +11,5 @@ public sealed record HistoryImportResult(
     bool Success,
     int SessionsImported,
     string Message,
-    IReadOnlyList<string> ImportedSessionTitles);
+    IReadOnlyList<string> ImportedSessionTitles,
+    IReadOnlyList<string> Errors);
