@@ -50,9 +50,9 @@ internal static class Program
                 return 1;
             }
         }
-        // With neither flag, the window starts, and the process returns 0 after it closes.
-        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
-        return 0;
+        // With neither flag, App starts. Its exit code is the result: 0 once the window closes, 1
+        // from App's Shutdown(1) for a failed --apply or --render.
+        return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 
     public static AppBuilder BuildAvaloniaApp()

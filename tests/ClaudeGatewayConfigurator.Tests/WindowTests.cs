@@ -1,20 +1,150 @@
+using System.Diagnostics;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using ClaudeGatewayConfigurator.Services;
 using Xunit;
 
 namespace ClaudeGatewayConfigurator.Tests;
 
+/// <summary>
+/// The real App and MainWindow on the headless platform, driven through their controls.
+/// </summary>
 public class WindowTests
 {
+    private static string LocaleFile => Path.Combine(Scratch.Root, ".config", "ClaudeGatewayConfigurator", "ui-locale.txt");
+
+    private static MainWindow Open(string locale = "pt")
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(LocaleFile)!);
+        File.WriteAllText(LocaleFile, locale);
+        var window = new MainWindow();
+        window.Show();
+        return window;
+    }
+
+    private static T Get<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
+
+    private static void Click(Window window, string name) =>
+        Get<Button>(window, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>
+    /// Clicks and runs the UI jobs until the window is no longer busy.
+    /// </summary>
+    private static void ClickAndWait(Window window, string name)
+    {
+        Click(window, name);
+        var clock = Stopwatch.StartNew();
+        do
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "the window stayed busy");
+        } while (Get<ProgressBar>(window, "BusyProgress").IsVisible);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static string Status(Window window) => Get<TextBlock>(window, "StatusText").Text ?? "";
+
+    private static Dictionary<string, string> FilesUnder(string root) =>
+        Directory.GetFiles(root, "*", SearchOption.AllDirectories).ToDictionary(path => path, File.ReadAllText);
+
     [AvaloniaFact]
     public void NavButtonsSwitchPages()
     {
         Scratch.Reset();
-        var window = new MainWindow();
-        window.Show();
-        var history = window.FindControl<Button>("NavHistory")!;
-        history.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        Assert.True(window.FindControl<StackPanel>("HistoryPage")!.IsVisible);
-        Assert.False(window.FindControl<StackPanel>("ConnectPage")!.IsVisible);
+        var window = Open();
+        Assert.True(Get<StackPanel>(window, "ConnectPage").IsVisible);
+        foreach (var (nav, page) in new[] { ("NavHistory", "HistoryPage"), ("NavOptions", "OptionsPage"), ("NavHelp", "HelpPage"), ("NavConnect", "ConnectPage") })
+        {
+            Click(window, nav);
+            foreach (var other in new[] { "ConnectPage", "HistoryPage", "OptionsPage", "HelpPage" })
+                Assert.Equal(other == page, Get<StackPanel>(window, other).IsVisible);
+        }
+    }
+
+    [AvaloniaFact]
+    public void LanguageToggleSwitchesTextsAndIsKeptForTheNextStart()
+    {
+        Scratch.Reset();
+        var window = Open("pt");
+        Assert.Equal("Início", Get<Button>(window, "NavConnect").Content);
+
+        Click(window, "LangToggleButton");
+        Assert.Equal("Home", Get<Button>(window, "NavConnect").Content);
+        Assert.Equal("en", File.ReadAllText(LocaleFile));
+        window.Close();
+
+        var reopened = new MainWindow();
+        reopened.Show();
+        Assert.Equal("Home", Get<Button>(reopened, "NavConnect").Content);
+        Click(reopened, "LangToggleButton");
+        Assert.Equal("Início", Get<Button>(reopened, "NavConnect").Content);
+        Assert.Equal("pt", File.ReadAllText(LocaleFile));
+    }
+
+    [AvaloniaFact]
+    public void TestKeyShowsTheGatewayAnswer()
+    {
+        Scratch.Reset();
+        using var gateway = new LoopbackGateway();
+        var window = Open();
+        Get<TextBox>(window, "BaseUrlText").Text = gateway.Url;
+        Get<TextBox>(window, "ApiKeyText").Text = LoopbackGateway.Key;
+
+        ClickAndWait(window, "TestButton");
+        Assert.Contains("2 modelos", Status(window));
+    }
+
+    [AvaloniaFact]
+    public void ActivateThenDisconnectTwoTargets()
+    {
+        var root = Scratch.Reset();
+        var paths = ConfigurationPaths.CreateDefault();
+        Directory.CreateDirectory(Path.GetDirectoryName(paths.ClaudeSettings)!);
+        File.WriteAllText(paths.ClaudeSettings, "{ \"theme\": \"dark\" }");
+        Directory.CreateDirectory(Path.GetDirectoryName(paths.OpenCodeConfigPath)!);
+        File.WriteAllText(paths.OpenCodeConfigPath, "{ \"theme\": \"opencode\" }");
+        using var gateway = new LoopbackGateway();
+        var window = Open();
+        Get<TextBox>(window, "BaseUrlText").Text = gateway.Url;
+        Get<TextBox>(window, "ApiKeyText").Text = LoopbackGateway.Key;
+        Get<ToggleButton>(window, "CliTargetToggle").IsChecked = true;
+        Get<ToggleButton>(window, "OpenCodeTargetToggle").IsChecked = true;
+
+        ClickAndWait(window, "ApplyButton");
+        Assert.Contains("Tudo pronto sem limite.", Status(window));
+        Assert.Equal("Ativado · VS Code + CLI · OpenCode", Get<TextBlock>(window, "ConnectionTitle").Text);
+        Assert.Equal("Desconectar tudo", Get<Button>(window, "ApplyButton").Content);
+        Assert.Contains(gateway.Url, File.ReadAllText(paths.ClaudeSettings));
+        Assert.Contains(gateway.Url + "/v1", File.ReadAllText(paths.OpenCodeConfigPath));
+
+        ClickAndWait(window, "DisconnectAllButton");
+        Assert.Equal("Conexão desativada. Backups restaurados e conversas preservadas.", Status(window));
+        Assert.Equal("{ \"theme\": \"dark\" }", File.ReadAllText(paths.ClaudeSettings));
+        Assert.Equal("{ \"theme\": \"opencode\" }", File.ReadAllText(paths.OpenCodeConfigPath));
+        Assert.Equal("Não configurado", Get<TextBlock>(window, "ConnectionTitle").Text);
+    }
+
+    [AvaloniaFact]
+    public void RefusedKeyLeavesEveryFileUntouched()
+    {
+        var root = Scratch.Reset();
+        var paths = ConfigurationPaths.CreateDefault();
+        Directory.CreateDirectory(Path.GetDirectoryName(paths.ClaudeSettings)!);
+        File.WriteAllText(paths.ClaudeSettings, "{ \"theme\": \"dark\" }");
+        using var gateway = new LoopbackGateway();
+        var window = Open();
+        var before = FilesUnder(root);
+        Get<TextBox>(window, "BaseUrlText").Text = gateway.Url;
+        Get<TextBox>(window, "ApiKeyText").Text = "refused-key-0123456789abcdef";
+        Get<ToggleButton>(window, "DesktopTargetToggle").IsChecked = true;
+        Get<ToggleButton>(window, "CliTargetToggle").IsChecked = true;
+
+        ClickAndWait(window, "ApplyButton");
+        Assert.StartsWith("A configuração não foi aplicada: ", Status(window));
+        Assert.Equal(before, FilesUnder(root));
     }
 }

@@ -73,7 +73,7 @@ public sealed class MacIntegrationService
             candidates.Add(pathCli);
         }
 
-        await EnsureExtensionAsync(candidates, "Antigravity IDE");
+        await EnsureExtensionAsync(candidates, "Antigravity IDE").ConfigureAwait(false);
     }
 
     public Task EnsureCursorClaudeCodeExtensionAsync()
@@ -111,7 +111,8 @@ public sealed class MacIntegrationService
             ?? throw new FileNotFoundException($"CLI do {productName} nao encontrado.");
         using var process = Start(executable, "--install-extension", "anthropic.claude-code", "--force")
             ?? throw new InvalidOperationException($"Nao foi possivel iniciar o CLI do {productName}.");
-        await process.WaitForExitAsync();
+        // App waits on this synchronously on the UI thread, so it must not resume there.
+        await process.WaitForExitAsync().ConfigureAwait(false);
         if (process.ExitCode != 0)
         {
             throw new InvalidOperationException($"A instalacao da extensao Claude Code no {productName} falhou (codigo {process.ExitCode}).");
