@@ -147,4 +147,32 @@ public class WindowTests
         Assert.StartsWith("A configuração não foi aplicada: ", Status(window));
         Assert.Equal(before, FilesUnder(root));
     }
+
+    [AvaloniaFact]
+    public void AnalyzeThenImportConversations()
+    {
+        Scratch.Reset();
+        var paths = ConfigurationPaths.CreateDefault();
+        var session = Path.Combine(Path.GetDirectoryName(paths.ClaudeDesktopConfig)!, "claude-code-sessions", "sessao-1");
+        Directory.CreateDirectory(session);
+        File.WriteAllText(Path.Combine(session, "conversa.json"), "{}");
+        // The App Claude target is active, as import needs.
+        new ClaudeConfigurationService(paths, new MacUserEnvironment(), new NoopClaudePolicyStore()).ApplyAsync(new Models.GatewayConfiguration
+        {
+            BaseUrl = "https://gateway-primary.example",
+            ApiKey = LoopbackGateway.Key,
+            ClaudeDesktopEnabled = true,
+        }).Wait();
+        var window = Open();
+        Click(window, "NavHistory");
+
+        ClickAndWait(window, "AnalyzeHistoryButton");
+        Assert.Equal("1 sessões locais · 1 arquivos · 0 já existentes (serão preservados).", Get<TextBlock>(window, "HistoryPreviewText").Text);
+        Assert.True(Get<Button>(window, "ImportHistoryNowButton").IsEnabled);
+
+        ClickAndWait(window, "ImportHistoryNowButton");
+        Assert.Equal("{}", File.ReadAllText(Path.Combine(DesktopHistoryService.ResolveTargetClaude3pDirectory(paths), "claude-code-sessions", "sessao-1", "conversa.json")));
+        Assert.Equal("1 sessões locais · 1 arquivos · 1 já existentes (serão preservados).", Get<TextBlock>(window, "HistoryPreviewText").Text);
+        Assert.False(Get<Button>(window, "ImportHistoryNowButton").IsEnabled);
+    }
 }
