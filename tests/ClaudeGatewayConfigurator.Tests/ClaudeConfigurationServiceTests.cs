@@ -68,10 +68,10 @@ public class ClaudeConfigurationServiceTests
     }
 
     [Fact]
-    public void ShortKeyChangesNothing()
+    public async Task ShortKeyChangesNothing()
     {
         var (service, paths, originals) = Seed();
-        Assert.Throws<ArgumentException>(() => { service.ApplyAsync(Configuration("short-key-123")); });
+        await Assert.ThrowsAsync<ArgumentException>(() => service.ApplyAsync(Configuration("short-key-123")));
         foreach (var (path, content) in originals)
             Assert.Equal(content, File.ReadAllText(path));
         Assert.False(File.Exists(paths.StateFile));
