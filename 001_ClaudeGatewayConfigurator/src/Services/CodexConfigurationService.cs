@@ -1,11 +1,12 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace ClaudeGatewayConfigurator.Services;
 
 /// <summary>
-/// Configura o Codex (OpenAI CLI) para usar o gateway via config.toml e uma
-/// variável de ambiente com a chave.
+/// Configura o Codex (OpenAI CLI) para usar o gateway e/ou um servidor MCP via config.toml e
+/// uma variável de ambiente com a chave.
 /// </summary>
 
 public sealed class CodexConfigurationService
@@ -19,6 +20,10 @@ public sealed class CodexConfigurationService
     private sealed class CodexState
     {
         public bool Enabled { get; set; }
+        // Null in state files written before the gateway and MCP parts were separate, where
+        // Enabled alone meant the gateway.
+        public bool? GatewayEnabled { get; set; }
+        public Models.McpServerConfiguration? Mcp { get; set; }
         public bool? ExistedBefore { get; set; }
         public string? BackupPath { get; set; }
         public string? ManagedSha256 { get; set; }
@@ -27,6 +32,7 @@ public sealed class CodexConfigurationService
     // KIRO_PROXY_API_KEY.
     private const string MacExportMarker = "export KIRO_PROXY_API_KEY=";
     private const string MacExportComment = "# Codex CLI (Claude Gateway)";
+    private const string GeneratedHeader = "# Gerado pelo Claude Gateway";
 
     public CodexConfigurationService(ConfigurationPaths paths, IUserEnvironment environment)
     {
@@ -38,14 +44,29 @@ public sealed class CodexConfigurationService
     }
 
     public bool WasEnabled() => LoadState().Enabled;
-    public bool WasGatewayEnabled() => throw new NotImplementedException(); // SKELETON
-    public bool WasMcpEnabled() => throw new NotImplementedException(); // SKELETON
-    public Models.McpServerConfiguration? GetMcpConfiguration() => throw new NotImplementedException(); // SKELETON
-    public bool HasResidualConfiguration() => throw new NotImplementedException(); // SKELETON
-    public bool IsConfigured(string expectedBaseUrl, bool gatewayEnabled, Models.McpServerConfiguration? mcp) => throw new NotImplementedException(); // SKELETON
-    public Task ApplyAsync(string baseUrl, string apiKey, string model, bool configureGateway, Models.McpServerConfiguration? mcp) => throw new NotImplementedException(); // SKELETON
+    public bool WasGatewayEnabled() => LoadState() is var state && (state.GatewayEnabled ?? state.Enabled);
+    public bool WasMcpEnabled() => LoadState().Mcp is not null;
 
-    public bool IsConfigured(string expectedBaseUrl)
+    /// <summary>
+    /// The MCP server last applied, or null when the last apply (or a deactivation) left none.
+    /// </summary>
+    public Models.McpServerConfiguration? GetMcpConfiguration() => LoadState().Mcp;
+
+    /// <summary>
+    /// True when, whatever the saved state says, config.toml is still this program's generated
+    /// file with the kiroproxy provider at a known gateway URL, or a shell rc file still exports
+    /// the key. DeactivateAsync removes both.
+    /// </summary>
+    public bool HasResidualConfiguration()
+        => IsGeneratedGatewayConfig()
+           || (!OperatingSystem.IsWindows() && MacShellRcFiles().Any(rc =>
+               File.Exists(rc) && File.ReadAllText(rc).Contains(MacExportMarker, StringComparison.Ordinal)));
+
+    /// <summary>
+    /// Checks the provider lines only when gatewayEnabled, and the MCP table (header and url)
+    /// only when mcp is given; with neither, an existing config.toml is enough.
+    /// </summary>
+    public bool IsConfigured(string expectedBaseUrl, bool gatewayEnabled, Models.McpServerConfiguration? mcp)
     {
         if (!File.Exists(_paths.CodexConfigPath))
         {
@@ -57,9 +78,10 @@ public sealed class CodexConfigurationService
             var content = File.ReadAllText(_paths.CodexConfigPath);
             // This is a plain text match against the line ApplyAsync writes, so a hand-formatted
             // equivalent line is not recognised.
-            var expected = $"base_url = \"{NormalizeOpenAiBaseUrl(expectedBaseUrl)}\"";
-            return content.Contains("[model_providers.kiroproxy]", StringComparison.Ordinal) &&
-                   content.Contains(expected, StringComparison.Ordinal);
+            return (!gatewayEnabled ||
+                    content.Contains("[model_providers.kiroproxy]", StringComparison.Ordinal) &&
+                    content.Contains($"base_url = \"{NormalizeOpenAiBaseUrl(expectedBaseUrl)}\"", StringComparison.Ordinal)) &&
+                   (mcp is null || content.Contains(McpTableStart(mcp), StringComparison.Ordinal));
         }
         catch
         {
@@ -67,7 +89,12 @@ public sealed class CodexConfigurationService
         }
     }
 
-    public Task ApplyAsync(string baseUrl, string apiKey, string model)
+    /// <summary>
+    /// Rewrites config.toml with the model and provider lines when configureGateway, and an
+    /// [mcp_servers.&lt;name&gt;] table when mcp is given; the key is exported either way, since
+    /// the MCP server reads it too.
+    /// </summary>
+    public Task ApplyAsync(string baseUrl, string apiKey, string model, bool configureGateway, Models.McpServerConfiguration? mcp)
     {
         var normalizedBaseUrl = NormalizeOpenAiBaseUrl(baseUrl);
         // An empty value or "auto" falls back to a fixed model, because the config needs a
@@ -78,16 +105,24 @@ public sealed class CodexConfigurationService
         var state = LoadState();
         RegisterManagedFile(state);
         Directory.CreateDirectory(Path.GetDirectoryName(_paths.CodexConfigPath)!);
-        var content =
-            $"# Gerado pelo Claude Gateway em {DateTime.Now:yyyy-MM-dd HH:mm:ss}\n" +
-            $"# Aponta o Codex CLI para {normalizedBaseUrl} (compativel com OpenAI).\n\n" +
-            $"model = \"{TomlEscape(normalizedModel)}\"\n" +
-            $"model_provider = \"{ProviderId}\"\n\n" +
-            $"[model_providers.{ProviderId}]\n" +
-            $"name = \"{TomlEscape(ProviderName)}\"\n" +
-            $"base_url = \"{TomlEscape(normalizedBaseUrl)}\"\n" +
-            $"env_key = \"{EnvKey}\"\n" +
-            "wire_api = \"chat\"\n";
+        var content = $"{GeneratedHeader} em {DateTime.Now:yyyy-MM-dd HH:mm:ss}\n";
+        if (configureGateway)
+        {
+            content +=
+                $"# Aponta o Codex CLI para {normalizedBaseUrl} (compativel com OpenAI).\n\n" +
+                $"model = \"{TomlEscape(normalizedModel)}\"\n" +
+                $"model_provider = \"{ProviderId}\"\n\n" +
+                $"[model_providers.{ProviderId}]\n" +
+                $"name = \"{TomlEscape(ProviderName)}\"\n" +
+                $"base_url = \"{TomlEscape(normalizedBaseUrl)}\"\n" +
+                $"env_key = \"{EnvKey}\"\n" +
+                "wire_api = \"chat\"\n";
+        }
+        if (mcp is not null)
+        {
+            // O servidor MCP autentica-se com a mesma chave, lida da mesma variável de ambiente.
+            content += $"\n{McpTableStart(mcp)}bearer_token_env_var = \"{EnvKey}\"\n";
+        }
         File.WriteAllText(_paths.CodexConfigPath, content);
         // The hash of the exact bytes written lets deactivation tell whether the user changed the
         // file in between.
@@ -105,6 +140,8 @@ public sealed class CodexConfigurationService
             WriteMacShellExport(apiKey);
         }
         state.Enabled = true;
+        state.GatewayEnabled = configureGateway;
+        state.Mcp = mcp;
         SaveState(state);
         return Task.CompletedTask;
     }
@@ -112,6 +149,12 @@ public sealed class CodexConfigurationService
     public Task DeactivateAsync()
     {
         var state = LoadState();
+        // Sem estado gravado não há backup a restaurar: o config.toml gerado por este programa
+        // para um gateway conhecido é apagado.
+        if (state.ExistedBefore == null && IsGeneratedGatewayConfig())
+        {
+            File.Delete(_paths.CodexConfigPath);
+        }
         RestoreManagedFile(state);
 
         if (OperatingSystem.IsWindows())
@@ -124,6 +167,8 @@ public sealed class CodexConfigurationService
             RemoveMacShellExport();
         }
         state.Enabled = false;
+        state.GatewayEnabled = false;
+        state.Mcp = null;
         SaveState(state);
         return Task.CompletedTask;
     }
@@ -168,8 +213,10 @@ public sealed class CodexConfigurationService
                 .Where(line => !line.Contains(MacExportMarker, StringComparison.Ordinal)
                     && !line.Contains(MacExportComment, StringComparison.Ordinal));
             // This rewrites the file even when no line was removed, leaving a single trailing
-            // newline.
-            File.WriteAllText(rc, string.Join('\n', kept).TrimEnd('\n') + "\n");
+            // newline; a file left with nothing else (as one created by apply) is deleted.
+            var text = string.Join('\n', kept).TrimEnd('\n');
+            if (text.Length == 0) File.Delete(rc);
+            else File.WriteAllText(rc, text + "\n");
         }
     }
 
@@ -183,6 +230,25 @@ public sealed class CodexConfigurationService
 
     private static string TomlEscape(string value)
         => value.Replace("\\", "\\\\").Replace("\"", "\\\"");
+
+    // The table header and url line, written together by ApplyAsync and matched as one text by
+    // IsConfigured.
+    private static string McpTableStart(Models.McpServerConfiguration mcp)
+        => $"[mcp_servers.{mcp.Name}]\nurl = \"{TomlEscape(mcp.Url)}\"\n";
+
+    private bool IsGeneratedGatewayConfig()
+    {
+        if (!File.Exists(_paths.CodexConfigPath))
+        {
+            return false;
+        }
+
+        var content = File.ReadAllText(_paths.CodexConfigPath);
+        // The base_url is taken from the kiroproxy table only: [^\[] stops at the next table.
+        var match = Regex.Match(content, @"\[model_providers\.kiroproxy\][^\[]*?base_url = ""([^""]*)""");
+        return content.StartsWith(GeneratedHeader, StringComparison.Ordinal) && match.Success &&
+               ClaudeConfigurationService.IsKnownGatewayUrl(match.Groups[1].Value);
+    }
 
     private void RegisterManagedFile(CodexState state)
     {
