@@ -20,9 +20,7 @@ public sealed class CodexConfigurationService
     private sealed class CodexState
     {
         public bool Enabled { get; set; }
-        // Null in state files written before the gateway and MCP parts were separate, where
-        // Enabled alone meant the gateway.
-        public bool? GatewayEnabled { get; set; }
+        public bool GatewayEnabled { get; set; }
         public Models.McpServerConfiguration? Mcp { get; set; }
         public bool? ExistedBefore { get; set; }
         public string? BackupPath { get; set; }
@@ -44,7 +42,7 @@ public sealed class CodexConfigurationService
     }
 
     public bool WasEnabled() => LoadState().Enabled;
-    public bool WasGatewayEnabled() => LoadState() is var state && (state.GatewayEnabled ?? state.Enabled);
+    public bool WasGatewayEnabled() => LoadState().GatewayEnabled;
     public bool WasMcpEnabled() => LoadState().Mcp is not null;
 
     /// <summary>
