@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 
 namespace ClaudeGatewayConfigurator;
 
@@ -15,10 +16,10 @@ public static class WindowRenderer
         window.Show();
         try
         {
-            var size = new Size(window.Width, window.Height);
-            window.Measure(size);
-            window.Arrange(new Rect(size));
-            using var bitmap = new RenderTargetBitmap(new PixelSize((int)size.Width, (int)size.Height));
+            // The texts set while the window opens are laid out before the picture is taken.
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            using var bitmap = new RenderTargetBitmap(new PixelSize((int)window.Bounds.Width, (int)window.Bounds.Height));
             bitmap.Render(window);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             bitmap.Save(path);
