@@ -11,7 +11,7 @@ namespace ClaudeGatewayConfigurator.Tests;
 /// </summary>
 public class ProgramTests
 {
-    private static string StubsBin()
+    internal static string StubsBin()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(directory.FullName, "stubs", "bin"))) directory = directory.Parent!;

@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using ClaudeGatewayConfigurator.Services;
 using Xunit;
 
@@ -174,5 +175,36 @@ public class WindowTests
         Assert.Equal("{}", File.ReadAllText(Path.Combine(DesktopHistoryService.ResolveTargetClaude3pDirectory(paths), "claude-code-sessions", "sessao-1", "conversa.json")));
         Assert.Equal("1 sessões locais · 1 arquivos · 1 já existentes (serão preservados).", Get<TextBlock>(window, "HistoryPreviewText").Text);
         Assert.False(Get<Button>(window, "ImportHistoryNowButton").IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public void HelpersOpenBackupsAndPanelAndRevealTheKey()
+    {
+        var root = Scratch.Reset();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", ProgramTests.StubsBin() + Path.PathSeparator + path);
+        try
+        {
+            var window = Open();
+            Click(window, "NavOptions");
+            var buttons = window.GetVisualDescendants().OfType<Button>().ToList();
+            buttons.First(b => Equals(b.Content, "Abrir pasta de backups")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            buttons.First(b => Equals(b.Content, "Abrir painel ↗")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var log = Path.Combine(root, ".local", "share", "stubs", "xdg-open.log");
+            var clock = Stopwatch.StartNew();
+            while ((!File.Exists(log) || File.ReadAllLines(log).Length < 2) && clock.Elapsed < TimeSpan.FromSeconds(10)) Thread.Sleep(50);
+            Assert.Equal(
+                new[] { ConfigurationPaths.CreateDefault().BackupRoot, "https://gateway.example/painel" }.Order(),
+                File.ReadAllLines(log).Order());
+
+            Get<TextBox>(window, "ApiKeyText").Text = LoopbackGateway.Key;
+            Click(window, "RevealButton");
+            Assert.Equal('\0', Get<TextBox>(window, "ApiKeyText").PasswordChar);
+            Assert.Equal("Ocultar chave", Get<Button>(window, "RevealButton").Content);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 }
