@@ -3,7 +3,7 @@
 
 Serves only GET /v1/models on 127.0.0.1. A request whose key (Authorization: Bearer <key>
 or x-api-key: <key>) is one of the --key values gets 200 with the model list; any other
-gets 401. Every other path or method gets 404.
+gets 401. Every other path gets 404.
 
     python3 stubs/gateway.py --port 8787 --key KEY1 --key KEY2 [--model ID ...]
 """
@@ -34,11 +34,6 @@ def make_handler(keys, models):
             if any(key in keys for key in offered if key):
                 return self.answer(200, {"data": [{"id": m, "type": "model"} for m in models]})
             self.answer(401, {"error": "invalid api key"})
-
-        def do_POST(self):
-            self.answer(404, {"error": "not found"})
-
-        do_PUT = do_DELETE = do_PATCH = do_POST
 
     return Handler
 

@@ -6,7 +6,7 @@ namespace ClaudeGatewayConfigurator.Tests;
 
 /// <summary>
 /// The gateway for tests: answers GET /v1/models on 127.0.0.1 with two models for its key (Bearer
-/// or x-api-key) and 401 for any other.
+/// or x-api-key) and 401 for any other, keeping the last request's path and key headers.
 /// </summary>
 public sealed class LoopbackGateway : IDisposable
 {
@@ -25,6 +25,7 @@ public sealed class LoopbackGateway : IDisposable
     }
 
     public string Url { get; }
+    public (string? Path, string? Authorization, string? ApiKey) LastRequest { get; private set; }
 
     private async Task ServeAsync()
     {
@@ -34,6 +35,7 @@ public sealed class LoopbackGateway : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch { return; }
             var request = context.Request;
+            LastRequest = (request.Url?.AbsolutePath, request.Headers["Authorization"], request.Headers["x-api-key"]);
             var known = request.Headers["Authorization"] == "Bearer " + Key || request.Headers["x-api-key"] == Key;
             context.Response.StatusCode = known ? 200 : 401;
             var body = Encoding.UTF8.GetBytes(known

@@ -102,7 +102,7 @@ public class WindowTests
     [AvaloniaFact]
     public void ActivateThenDisconnectTwoTargets()
     {
-        var root = Scratch.Reset();
+        Scratch.Reset();
         var paths = ConfigurationPaths.CreateDefault();
         Directory.CreateDirectory(Path.GetDirectoryName(paths.ClaudeSettings)!);
         File.WriteAllText(paths.ClaudeSettings, "{ \"theme\": \"dark\" }");
