@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using ClaudeGatewayConfigurator.Models;
 using ClaudeGatewayConfigurator.Services;
 using TextBoxControl = Avalonia.Controls.TextBox;
@@ -442,7 +443,7 @@ public sealed partial class MainWindow : Window
             switch (logical)
             {
                 case TextBlockControl tb:
-                    if (string.IsNullOrEmpty(tb.Text)) break;
+                    if (string.IsNullOrEmpty(tb.Text) || tb.Parent is ContentControl { Content: string }) break;
                     // The first non-empty text seen is cached as the Portuguese original, and
                     // every later pass translates from that cache. Because Tr returns its input
                     // unchanged in Portuguese, toggling back restores the original. A TextBlock
@@ -576,8 +577,9 @@ public sealed partial class MainWindow : Window
         // window starts dirty, so Apply re-applies instead of taking the deactivate branch.
         _dirty = _state.Activated && !snapshot.Activated;
         UpdateApplyButton();
-        // _loading is cleared before the history reset and the review refresh run.
-        _loading = false;
+        // _loading is cleared through the dispatcher, after the TextChanged events that filling the
+        // text boxes queued, so those programmatic changes do not mark the form dirty.
+        Dispatcher.UIThread.Post(() => _loading = false);
         ResetHistoryAnalysis();
         UpdateReview();
         HighlightNav("Connect");

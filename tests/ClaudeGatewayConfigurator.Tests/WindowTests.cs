@@ -47,6 +47,15 @@ public class WindowTests
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>
+    /// The text a button shows on screen: the TextBlock its presenter made, once the UI jobs have run.
+    /// </summary>
+    private static string? Shown(Window window, string name)
+    {
+        Dispatcher.UIThread.RunJobs();
+        return Get<Button>(window, name).GetVisualDescendants().OfType<TextBlock>().Single().Text;
+    }
+
     private static string Status(Window window) => Get<TextBlock>(window, "StatusText").Text ?? "";
 
     private static Dictionary<string, string> FilesUnder(string root) =>
@@ -70,20 +79,20 @@ public class WindowTests
     public void LanguageToggleSwitchesTextsAndIsKeptForTheNextStart()
     {
         Scratch.Reset();
-        var window = Open("pt");
-        Assert.Equal("Início", Get<Button>(window, "NavConnect").Content);
+        var window = Open("en");
+        Assert.Equal(("Home", "PT"), (Shown(window, "NavConnect"), Shown(window, "LangToggleButton")));
 
         Click(window, "LangToggleButton");
-        Assert.Equal("Home", Get<Button>(window, "NavConnect").Content);
-        Assert.Equal("en", File.ReadAllText(LocaleFile));
+        Assert.Equal(("Início", "EN"), (Shown(window, "NavConnect"), Shown(window, "LangToggleButton")));
+        Assert.Equal("pt", File.ReadAllText(LocaleFile));
         window.Close();
 
         var reopened = new MainWindow();
         reopened.Show();
-        Assert.Equal("Home", Get<Button>(reopened, "NavConnect").Content);
+        Assert.Equal("Início", Shown(reopened, "NavConnect"));
         Click(reopened, "LangToggleButton");
-        Assert.Equal("Início", Get<Button>(reopened, "NavConnect").Content);
-        Assert.Equal("pt", File.ReadAllText(LocaleFile));
+        Assert.Equal(("Home", "PT"), (Shown(reopened, "NavConnect"), Shown(reopened, "LangToggleButton")));
+        Assert.Equal("en", File.ReadAllText(LocaleFile));
     }
 
     [AvaloniaFact]
@@ -121,6 +130,14 @@ public class WindowTests
         Assert.Equal("Desconectar tudo", Get<Button>(window, "ApplyButton").Content);
         Assert.Contains(gateway.Url, File.ReadAllText(paths.ClaudeSettings));
         Assert.Contains(gateway.Url + "/v1", File.ReadAllText(paths.OpenCodeConfigPath));
+
+        // A second start over the applied files shows nothing pending.
+        var reopened = new MainWindow();
+        reopened.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Desconectar tudo", Get<Button>(reopened, "ApplyButton").Content);
+        Assert.DoesNotContain("alterações pendentes", Get<TextBlock>(reopened, "ReviewText").Text);
+        reopened.Close();
 
         ClickAndWait(window, "DisconnectAllButton");
         Assert.Equal("Conexão desativada. Backups restaurados e conversas preservadas.", Status(window));
