@@ -13,6 +13,8 @@ public partial class MainWindow
         // is true, so a failure during validation or while closing apps leaves the files
         // untouched.
         var transactionFinished = false;
+        // Counted outside the try, so the catch can start again the apps this run closed.
+        int desktopClosedProcesses = 0, codexClosedProcesses = 0, antigravityClosedProcesses = 0, antigravityIdeClosedProcesses = 0;
         try
         {
             SetBusy(true, "Validando configurações...");
@@ -66,7 +68,6 @@ public partial class MainWindow
                 try { await _mac.EnsureCursorClaudeCodeExtensionAsync(); }
                 catch (FileNotFoundException) when (Directory.Exists(Path.GetDirectoryName(_paths.CursorSettingsPath)!)) { postSaveWarnings.Add("Settings do Cursor configurado."); }
             }
-            var desktopClosedProcesses = 0;
             // The app is also closed when it was enabled before, so turning it off rewrites its
             // profile with the app closed. The count decides later whether it is relaunched.
             if (configuration.ClaudeDesktopEnabled || _state.ClaudeDesktopEnabled)
@@ -74,14 +75,11 @@ public partial class MainWindow
                 SetBusy(true, "Fechando o App Claude para gravar o perfil...");
                 desktopClosedProcesses = await _mac.CloseClaudeDesktopAsync();
             }
-            var codexClosedProcesses = 0;
             if (configureCodex || configureMcp || _codex.WasEnabled())
             {
                 SetBusy(true, "Fechando o Codex para atualizar o config.toml...");
                 codexClosedProcesses = await _mac.CloseCodexDesktopAsync();
             }
-            var antigravityClosedProcesses = 0;
-            var antigravityIdeClosedProcesses = 0;
             if (configureAntigravity || _antigravity.WasEnabled() || _state.AntigravityEnabled)
             {
                 SetBusy(true, "Fechando o Antigravity para aplicar o gateway...");
@@ -167,10 +165,17 @@ public partial class MainWindow
                     await DeactivateExternalClientsAsync();
                     _state = _configuration.LoadState();
                     _dirty = false;
+                    UpdateConnectionVisual(InspectConfiguration(), default(bool?));
+                    UpdateApplyButton();
                 }
                 catch { }
             }
 
+            // A failure never leaves closed the apps that this run closed.
+            if (desktopClosedProcesses > 0) _mac.LaunchClaudeDesktop();
+            if (codexClosedProcesses > 0) _mac.LaunchCodexDesktop();
+            if (antigravityClosedProcesses > 0) _mac.LaunchAntigravityApp();
+            if (antigravityIdeClosedProcesses > 0) _mac.LaunchAntigravityIde();
             ShowStatus(exception.Message, false);
         }
         finally { SetBusy(false); }

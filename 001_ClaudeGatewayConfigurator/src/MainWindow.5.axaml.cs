@@ -205,6 +205,8 @@ public sealed partial class MainWindow : Window
                     await DeactivateExternalClientsAsync();
                     _state = _configuration.LoadState();
                     _dirty = false;
+                    UpdateConnectionVisual(InspectConfiguration(), default(bool?));
+                    UpdateApplyButton();
                 }
                 catch
                 {

@@ -618,6 +618,8 @@ public sealed partial class MainWindow : Window
 
     private async Task DeactivateAsync()
     {
+        // Counted outside the try, so the catch can start again the apps closed here.
+        int closedDesktop = 0, closedCodex = 0, closedAntigravityApp = 0, closedAntigravityIde = 0;
         try
         {
             SetBusy(true, "Fechando apps conectados e restaurando backups...");
@@ -631,12 +633,12 @@ public sealed partial class MainWindow : Window
                 || _state.AntigravityEnabled
                 || snapshot.AntigravityConfigured;
 
-            int closedDesktop = closeDesktop ? await _mac.CloseClaudeDesktopAsync() : 0;
-            int closedCodex = hadCodex ? await _mac.CloseCodexDesktopAsync() : 0;
+            closedDesktop = closeDesktop ? await _mac.CloseClaudeDesktopAsync() : 0;
+            closedCodex = hadCodex ? await _mac.CloseCodexDesktopAsync() : 0;
             // One Antigravity flag closes both the app and the IDE. Each one is relaunched
             // separately, based on its own close count.
-            int closedAntigravityApp = hadAntigravity ? await _mac.CloseAntigravityAppAsync() : 0;
-            int closedAntigravityIde = hadAntigravity ? await _mac.CloseAntigravityIdeAsync() : 0;
+            closedAntigravityApp = hadAntigravity ? await _mac.CloseAntigravityAppAsync() : 0;
+            closedAntigravityIde = hadAntigravity ? await _mac.CloseAntigravityIdeAsync() : 0;
 
             await _configuration.DeactivateAsync();
             await DeactivateExternalClientsAsync();
@@ -673,6 +675,11 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception exception)
         {
+            // A failed restore never leaves closed the apps that were closed for it.
+            if (closedDesktop > 0) _mac.LaunchClaudeDesktop();
+            if (closedCodex > 0) _mac.LaunchCodexDesktop();
+            if (closedAntigravityApp > 0) _mac.LaunchAntigravityApp();
+            if (closedAntigravityIde > 0) _mac.LaunchAntigravityIde();
             ShowStatus(exception.Message, false);
         }
         finally

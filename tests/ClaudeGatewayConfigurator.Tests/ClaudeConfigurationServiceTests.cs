@@ -68,6 +68,19 @@ public class ClaudeConfigurationServiceTests
     }
 
     [Fact]
+    public async Task InspectWithoutABaseUrlReportsALeftoverProfileAsNotConfigured()
+    {
+        var (service, paths, _) = Seed();
+        await service.ApplyAsync(Configuration(LoopbackGateway.Key));
+        // The saved state loses its base URL while the desktop profile still points at the gateway.
+        File.WriteAllText(paths.StateFile, File.ReadAllText(paths.StateFile).Replace("\"BaseUrl\": \"https://gateway-primary.example\"", "\"BaseUrl\": null"));
+
+        var snapshot = service.Inspect();
+        Assert.False(snapshot.DesktopConfigured);
+        Assert.False(snapshot.Activated);
+    }
+
+    [Fact]
     public async Task ShortKeyChangesNothing()
     {
         var (service, paths, originals) = Seed();

@@ -55,6 +55,23 @@ public class HermesConfigurationServiceTests
     }
 
     [Fact]
+    public async Task ApplyAgainAfterAnEditKeepsTheEditOnDeactivate()
+    {
+        var (service, config) = Create();
+        File.WriteAllText(config, Original);
+        await service.ApplyAsync(Url, "key", "auto");
+        File.AppendAllText(config, "display:\n  skin: mono\n");
+        await service.ApplyAsync(Url, "key", "claude-opus-5");
+
+        await service.DeactivateAsync();
+
+        var text = File.ReadAllText(config).ReplaceLineEndings("\n");
+        Assert.Contains("skin: mono", text);
+        Assert.Contains("model:\n  provider: openrouter\n  default: \"x/y\"\n", text);
+        Assert.DoesNotContain("gateway-primary", text);
+    }
+
+    [Fact]
     public async Task LeftoverGatewayModelWithoutStateIsFoundAndRemoved()
     {
         var (service, config) = Create();

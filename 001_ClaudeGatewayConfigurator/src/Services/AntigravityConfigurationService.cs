@@ -113,6 +113,9 @@ public sealed class AntigravityConfigurationService
         var modelsCsv = string.Join(",", modelIds);
         var state = LoadState();
         var root = LoadObject(SettingsPath);
+        // A repeated apply keeps the whole-file restore only while the file is still exactly what
+        // the last apply wrote; keys added in between would otherwise be lost to the first backup.
+        var wholeFileRestorable = !state.Captured || File.Exists(SettingsPath) && string.Equals(ComputeHash(SettingsPath), state.ManagedSha256, StringComparison.OrdinalIgnoreCase);
         // This must run before root is modified and saved, or the snapshot and backup would hold
         // the managed values instead of the user's.
         CaptureOriginalState(state, root);
@@ -160,8 +163,8 @@ public sealed class AntigravityConfigurationService
         state.ManagedGatewayJson = gateway.ToJsonString();
         state.ManagedModelsJson = modelsConfig.ToJsonString();
         // The hash is taken after the save, so it matches the exact bytes DeactivateAsync will
-        // compare against.
-        state.ManagedSha256 = ComputeHash(SettingsPath);
+        // compare against. Without it, DeactivateAsync restores only the managed properties.
+        state.ManagedSha256 = wholeFileRestorable ? ComputeHash(SettingsPath) : null;
         state.ManagedEnvValues = envValues;
         SaveState(state);
         return Task.CompletedTask;
@@ -290,8 +293,9 @@ public sealed class AntigravityConfigurationService
     private void RestoreManagedProperties(AntigravityState state)
     {
         if (!File.Exists(SettingsPath)) return;
-        JsonObject root;
-        try { root = LoadObject(SettingsPath); } catch { return; }
+        // A file that no longer parses throws here, before DeactivateAsync resets the state, so
+        // the failure is reported and the backup record is kept.
+        var root = LoadObject(SettingsPath);
         // The gateway is reverted if it is unchanged or still points at a known gateway URL. The
         // models are reverted only if they are byte-for-byte what was written.
         if (NodeMatches(root["gateway"], state.ManagedGatewayJson)

@@ -422,7 +422,10 @@ public sealed class ClaudeConfigurationService
     /// </summary>
     private void RollBackFailedApply(PersistedState state, string? currentKey)
     {
-        TryRollback(() => RestoreDesktopEnvironment(state, state.BaseUrl));
+        // As in DeactivateAsync, the environment is restored only when values were recorded, so
+        // the legacy path never clears the user's own variables.
+        if (state.PreviousEnvironmentValues.Count > 0 || state.ManagedEnvironmentValues.Count > 0)
+            TryRollback(() => RestoreDesktopEnvironment(state, state.BaseUrl));
         TryRollback(() => RestoreDesktopConfiguration(state));
         TryRollback(() => RestoreDesktopLocalConfiguration(state));
         TryRollback(() => RestoreClaudeCodeConfiguration(state, currentKey));
@@ -567,7 +570,7 @@ public sealed class ClaudeConfigurationService
         return local.DeploymentModeEnabled &&
                string.Equals(local.Provider, "gateway", StringComparison.OrdinalIgnoreCase) &&
                string.Equals(local.CredentialKind, "static", StringComparison.OrdinalIgnoreCase) &&
-               string.Equals(local.BaseUrl?.TrimEnd('/'), expectedBaseUrl!.TrimEnd('/'), StringComparison.OrdinalIgnoreCase) &&
+               string.Equals(local.BaseUrl?.TrimEnd('/'), expectedBaseUrl?.TrimEnd('/'), StringComparison.OrdinalIgnoreCase) &&
                !string.IsNullOrWhiteSpace(local.ApiKey) &&
                string.Equals(local.AuthScheme, "bearer", StringComparison.OrdinalIgnoreCase);
     }
@@ -577,7 +580,7 @@ public sealed class ClaudeConfigurationService
         return string.Equals(ReadPolicyString("inferenceProvider"), "gateway", StringComparison.OrdinalIgnoreCase) &&
                string.Equals(ReadPolicyString("inferenceCredentialKind"), "static", StringComparison.OrdinalIgnoreCase) &&
                string.Equals(ReadPolicyString("inferenceGatewayAuthScheme"), "bearer", StringComparison.OrdinalIgnoreCase) &&
-               string.Equals(ReadPolicyString("inferenceGatewayBaseUrl")?.TrimEnd('/'), expectedBaseUrl!.TrimEnd('/'), StringComparison.OrdinalIgnoreCase) &&
+               string.Equals(ReadPolicyString("inferenceGatewayBaseUrl")?.TrimEnd('/'), expectedBaseUrl?.TrimEnd('/'), StringComparison.OrdinalIgnoreCase) &&
                !string.IsNullOrWhiteSpace(ReadPolicyString("inferenceGatewayApiKey"));
     }
 

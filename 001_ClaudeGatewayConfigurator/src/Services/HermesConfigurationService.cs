@@ -49,6 +49,10 @@ public sealed class HermesConfigurationService
     {
         var state = LoadState();
         var (stream, root) = LoadRoot(_paths.HermesConfigPath);
+        // A repeated apply keeps the whole-file restore only while the file is still exactly what
+        // the last apply wrote; keys added in between would otherwise be lost to the first backup.
+        var wholeFileRestorable = !state.Captured || File.Exists(_paths.HermesConfigPath) &&
+            string.Equals(ComputeHash(_paths.HermesConfigPath), state.ManagedSha256, StringComparison.OrdinalIgnoreCase);
         CaptureOriginalState(state, root);
 
         var endpoint = NormalizeOpenAiBaseUrl(baseUrl);
@@ -65,8 +69,8 @@ public sealed class HermesConfigurationService
 
         state.BaseUrl = endpoint;
         // The hash is taken from the bytes just written, so it matches only while the file is
-        // untouched.
-        state.ManagedSha256 = ComputeHash(_paths.HermesConfigPath);
+        // untouched. Without it, DeactivateAsync restores only the managed entries.
+        state.ManagedSha256 = wholeFileRestorable ? ComputeHash(_paths.HermesConfigPath) : null;
         state.Enabled = true;
         SaveState(state);
         return Task.CompletedTask;

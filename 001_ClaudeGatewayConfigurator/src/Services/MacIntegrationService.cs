@@ -124,12 +124,12 @@ public sealed class MacIntegrationService
         // The folder is created first so the launcher is given an existing path. The launcher is
         // not awaited, so its failures are not reported.
         Directory.CreateDirectory(path);
-        Start(OperatingSystem.IsLinux() ? "xdg-open" : "open", path);
+        Start(OperatingSystem.IsLinux() ? "xdg-open" : "open", path)?.Dispose();
     }
 
     public void OpenDashboard()
     {
-        Start(OperatingSystem.IsLinux() ? "xdg-open" : "open", "https://gateway.example/painel");
+        Start(OperatingSystem.IsLinux() ? "xdg-open" : "open", "https://gateway.example/painel")?.Dispose();
     }
 
     /// <summary>
@@ -215,18 +215,18 @@ public sealed class MacIntegrationService
     {
         if (OperatingSystem.IsMacOS())
         {
-            Start("open", "claude://claude.ai/new");
+            Start("open", "claude://claude.ai/new")?.Dispose();
         }
         else if (OperatingSystem.IsLinux())
         {
             var commandPath = ConfigurationPaths.FindExecutableInPath("claude-desktop");
             if (commandPath is not null)
             {
-                Start(commandPath);
+                Start(commandPath)?.Dispose();
             }
             else
             {
-                Start("xdg-open", "claude://claude.ai/new");
+                Start("xdg-open", "claude://claude.ai/new")?.Dispose();
             }
         }
     }
@@ -303,7 +303,7 @@ public sealed class MacIntegrationService
         // Only the bundle in /Applications is launched; a copy elsewhere is not started.
         if (OperatingSystem.IsMacOS() && Directory.Exists("/Applications/Codex.app"))
         {
-            Start("open", "-a", "Codex");
+            Start("open", "-a", "Codex")?.Dispose();
         }
     }
 
@@ -470,7 +470,7 @@ public sealed class MacIntegrationService
             var app = ConfigurationPaths.ResolveMacAntigravityAppApplication(home);
             if (!string.IsNullOrWhiteSpace(app))
             {
-                Start("open", "-a", app);
+                Start("open", "-a", app)?.Dispose();
             }
         }
         else if (OperatingSystem.IsLinux())
@@ -478,7 +478,7 @@ public sealed class MacIntegrationService
             var cli = ConfigurationPaths.FindExecutableInPath("antigravity");
             if (cli is not null)
             {
-                Start(cli);
+                Start(cli)?.Dispose();
             }
         }
     }
@@ -491,7 +491,7 @@ public sealed class MacIntegrationService
             var ide = ConfigurationPaths.ResolveMacAntigravityIdeApplication(home);
             if (!string.IsNullOrWhiteSpace(ide))
             {
-                Start("open", "-a", ide);
+                Start("open", "-a", ide)?.Dispose();
             }
         }
         else if (OperatingSystem.IsLinux())
@@ -499,7 +499,7 @@ public sealed class MacIntegrationService
             var cli = ConfigurationPaths.FindExecutableInPath("antigravity-ide");
             if (cli is not null)
             {
-                Start(cli);
+                Start(cli)?.Dispose();
             }
         }
     }
@@ -522,7 +522,7 @@ public sealed class MacIntegrationService
 
     /// <summary>
     /// Arguments go through ArgumentList without a shell, so paths with spaces need no quoting.
-    /// Returns null if nothing started; most callers ignore the result.
+    /// Returns null if nothing started; most callers dispose the result at once.
     /// </summary>
     private static Process? Start(string fileName, params string[] arguments)
     {

@@ -176,9 +176,9 @@ public sealed class OpenCodeConfigurationService
             return;
         }
 
-        JsonObject root;
-        try { root = LoadObject(_paths.OpenCodeConfigPath); }
-        catch { return; }
+        // A file that no longer parses throws here, before DeactivateAsync resets the state, so
+        // the failure is reported and the backup record is kept.
+        var root = LoadObject(_paths.OpenCodeConfigPath);
 
         // Each property is restored only if it still equals what was written, so a user's later
         // change to it wins.

@@ -64,6 +64,10 @@ public sealed class OpenCodeConfigurationService
     {
         var state = LoadState();
         var root = LoadObject(_paths.OpenCodeConfigPath);
+        // A repeated apply keeps the whole-file restore only while the file is still exactly what
+        // the last apply wrote; keys added in between would otherwise be lost to the first backup.
+        var wholeFileRestorable = !state.Captured || File.Exists(_paths.OpenCodeConfigPath) &&
+            string.Equals(ComputeHash(_paths.OpenCodeConfigPath), state.ManagedSha256, StringComparison.OrdinalIgnoreCase);
         CaptureOriginalState(state, root);
 
         var selectedModel = NormalizeModel(model);
@@ -115,8 +119,8 @@ public sealed class OpenCodeConfigurationService
         // with the node in the file.
         state.ManagedModelJson = JsonSerializer.Serialize(managedModel);
         // The hash is taken from the bytes just written, so it matches only while the file is
-        // untouched.
-        state.ManagedSha256 = ComputeHash(_paths.OpenCodeConfigPath);
+        // untouched. Without it, DeactivateAsync restores only the managed entries.
+        state.ManagedSha256 = wholeFileRestorable ? ComputeHash(_paths.OpenCodeConfigPath) : null;
         state.Enabled = true;
         SaveState(state);
         return Task.CompletedTask;
@@ -241,9 +245,9 @@ public sealed class OpenCodeConfigurationService
     void RestoreManagedProperties(OpenCodeState state)
     {
         if (!File.Exists(_paths.OpenCodeConfigPath)) return;
-        JsonObject root;
-        try { root = LoadObject(_paths.OpenCodeConfigPath); }
-        catch { return; }
+        // A file that no longer parses throws here, before DeactivateAsync resets the state, so
+        // the failure is reported and the backup record is kept.
+        var root = LoadObject(_paths.OpenCodeConfigPath);
 
         // Entries are restored only while they still equal what apply wrote; values the user
         // changed afterwards are kept.
