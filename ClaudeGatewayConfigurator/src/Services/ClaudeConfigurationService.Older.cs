@@ -158,10 +158,10 @@ public sealed class ClaudeConfigurationService(
 
             // The shared settings file is needed by any of the three IDE targets, so it is removed
             // only when all of them are off.
-            var consumerClaudeCode = configuration.ClaudeCodeEnabled ||
+            var needsClaudeCodeBaseline = configuration.ClaudeCodeEnabled ||
                 configuration.AntigravityEnabled ||
                 configuration.CursorEnabled;
-            if (!consumerClaudeCode)
+            if (!needsClaudeCodeBaseline)
             {
                 RestoreClaudeCodeConfiguration(state, currentKey);
             }
@@ -197,7 +197,7 @@ public sealed class ClaudeConfigurationService(
             if (configuration.ClaudeDesktopEnabled)
                 ApplyDesktopLocalConfiguration(state, baseUrl, apiKey);
 
-            if (consumerClaudeCode)
+            if (needsClaudeCodeBaseline)
                 UpdateClaudeSettings(state, baseUrl, apiKey);
 
             if (configuration.ClaudeCodeEnabled)
@@ -339,11 +339,11 @@ public sealed class ClaudeConfigurationService(
         // Our entry is removed and appended again, so repeated applies keep exactly one entry with
         // this id while other entries are preserved in order.
         var retained = entries.OfType<JsonObject>()
-            .Where(item => !string.Equals(item["id"]?.GetValue<string>(), "3d675f4e-750f-4d17-b54d-5c7a5e7a1007", StringComparison.OrdinalIgnoreCase))
-            .Select(item => (JsonNode?)item.DeepClone())
+            .Where(item => !string.Equals(item["id"]?.GetValue<string>(), ConfigurationPaths.GatewayProfileId, StringComparison.OrdinalIgnoreCase))
+            .Select(item => item.DeepClone())
             .ToArray();
-        metadata["entries"] = new JsonArray([.. retained, new JsonObject { ["id"] = "3d675f4e-750f-4d17-b54d-5c7a5e7a1007", ["name"] = "Claude Gateway" }]);
-        metadata["appliedId"] = "3d675f4e-750f-4d17-b54d-5c7a5e7a1007";
+        metadata["entries"] = new JsonArray([.. retained, new JsonObject { ["id"] = ConfigurationPaths.GatewayProfileId, ["name"] = "Claude Gateway" }]);
+        metadata["appliedId"] = ConfigurationPaths.GatewayProfileId;
 
         JsonObject? deployment = null;
         if (paths.UsesDesktopDeploymentModeFile)
@@ -386,7 +386,7 @@ public sealed class ClaudeConfigurationService(
         var metadata = LoadObject(paths.DesktopLocalMetadataPath);
         // The applied id is reset only when it still points at our entry; a profile the user
         // switched to in the meantime stays selected.
-        if (string.Equals(metadata["appliedId"]?.GetValue<string>(), "3d675f4e-750f-4d17-b54d-5c7a5e7a1007", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(metadata["appliedId"]?.GetValue<string>(), ConfigurationPaths.GatewayProfileId, StringComparison.OrdinalIgnoreCase))
         {
             if (string.IsNullOrWhiteSpace(state.PreviousDesktopLocalAppliedId))
                 metadata.Remove("appliedId");
@@ -397,8 +397,8 @@ public sealed class ClaudeConfigurationService(
         if (metadata["entries"] is JsonArray entries)
         {
             metadata["entries"] = new JsonArray(entries.OfType<JsonObject>()
-                .Where(item => !string.Equals(item["id"]?.GetValue<string>(), "3d675f4e-750f-4d17-b54d-5c7a5e7a1007", StringComparison.OrdinalIgnoreCase))
-                .Select(item => (JsonNode?)item.DeepClone()).ToArray());
+                .Where(item => !string.Equals(item["id"]?.GetValue<string>(), ConfigurationPaths.GatewayProfileId, StringComparison.OrdinalIgnoreCase))
+                .Select(item => item.DeepClone()).ToArray());
         }
 
         SaveJson(paths.DesktopLocalMetadataPath, metadata);
@@ -659,7 +659,7 @@ public sealed class ClaudeConfigurationService(
             if (!state.PreviousPolicyValues.ContainsKey(name))
                 state.PreviousPolicyValues[name] = policies.GetDword(name);
 
-            var enabled = state.DeveloperModeEnabled != false;
+            var enabled = state.DeveloperModeEnabled;
             var managedValue = enabled ? 1 : 0;
             state.ManagedPolicyValues[name] = managedValue;
             policies.SetDword(name, managedValue);
@@ -826,7 +826,7 @@ public sealed class ClaudeConfigurationService(
         {
             var cleaned = variables.OfType<JsonObject>()
                 .Where(item => !IsManagedIdeEnvironmentValue(managedValues, item))
-                .Select(item => (JsonNode?)item.DeepClone())
+                .Select(item => item.DeepClone())
                 .ToList();
             // Previous values are added back only when non-empty and when no entry with that name
             // remains, so a user-set entry is never duplicated.
@@ -930,11 +930,11 @@ public sealed class ClaudeConfigurationService(
             if (currentHeaders is not null)
             {
                 var managedHeaders = state.ManagedDesktopConfigEnvironmentValues.GetValueOrDefault("ANTHROPIC_CUSTOM_HEADERS");
-                var managedKey = ReadCustomHeader(currentHeaders, "x-api-key");
+                var currentKey = ReadCustomHeader(currentHeaders, "x-api-key");
                 var expectedKey = ReadCustomHeader(managedHeaders, "x-api-key");
                 // Only the x-api-key line is removed, and only when it carries the key we wrote;
                 // other header lines stay.
-                if (!string.IsNullOrWhiteSpace(managedKey) && string.Equals(managedKey, expectedKey, StringComparison.Ordinal))
+                if (!string.IsNullOrWhiteSpace(currentKey) && string.Equals(currentKey, expectedKey, StringComparison.Ordinal))
                 {
                     var remaining = RemoveCustomHeader(currentHeaders, "x-api-key");
                     if (remaining is null)

@@ -103,10 +103,10 @@ public sealed class ClaudeConfigurationService
         var state = _states.Load();
         var settings = ReadClaudeSettingsConnection();
         var desktopLocal = ReadDesktopLocalConnection();
-        var floatingProcessBaseUrl = _environment.Get("ANTHROPIC_BASE_URL");
-        var floatingProcessMatches = IsKnownGatewayUrl(floatingProcessBaseUrl, state.BaseUrl);
-        var floatingProcessApiKey = floatingProcessMatches ? ReadCustomHeader(_environment.Get("ANTHROPIC_CUSTOM_HEADERS"), "x-api-key") : null;
-        var floatingProcessBearerKey = floatingProcessMatches
+        var environmentBaseUrl = _environment.Get("ANTHROPIC_BASE_URL");
+        var environmentMatches = IsKnownGatewayUrl(environmentBaseUrl, state.BaseUrl);
+        var environmentApiKey = environmentMatches ? ReadCustomHeader(_environment.Get("ANTHROPIC_CUSTOM_HEADERS"), "x-api-key") : null;
+        var environmentBearerKey = environmentMatches
             ? (_environment.Get("ANTHROPIC_AUTH_TOKEN") ?? _environment.Get("ANTHROPIC_API_KEY"))
             : null;
         var desktopConfig = ReadDesktopConfigConnection();
@@ -115,10 +115,10 @@ public sealed class ClaudeConfigurationService
         var desktopConfigConnectionMatches = IsKnownGatewayUrl(desktopConfig.BaseUrl, state.BaseUrl);
         var currentBaseUrl = desktopLocalConnectionMatches
             ? desktopLocal.BaseUrl
-            : settingsConnectionMatches ? settings.BaseUrl : floatingProcessMatches ? floatingProcessBaseUrl : state.BaseUrl;
+            : settingsConnectionMatches ? settings.BaseUrl : environmentMatches ? environmentBaseUrl : state.BaseUrl;
         var currentApiKey = (desktopLocalConnectionMatches ? desktopLocal.ApiKey : null) ??
                             (settingsConnectionMatches ? settings.ApiKey : null) ??
-                            floatingProcessApiKey ?? floatingProcessBearerKey ?? (desktopConfigConnectionMatches ? desktopConfig.ApiKey : null);
+                            environmentApiKey ?? environmentBearerKey ?? (desktopConfigConnectionMatches ? desktopConfig.ApiKey : null);
         var desktop = IsDesktopPolicyConfigured(state.BaseUrl) || IsDesktopLocalConfigured(state.BaseUrl);
         var settingsConfigured = IsClaudeSettingsConfigured(state.BaseUrl);
         var hasVsCode = Directory.Exists(Path.GetDirectoryName(_paths.VsCodeSettings));
@@ -546,7 +546,7 @@ public sealed class ClaudeConfigurationService
                 external3p = string.Equals(deployment["deploymentMode"]?.GetValue<string>(), "3p", StringComparison.OrdinalIgnoreCase);
             }
             var developerMode = TryGetJsonValue<bool>(profile["isLocalDevMcpEnabled"], out var localMcp) && localMcp &&
-                TryGetJsonValue<bool>(profile["isClaudeCodeForDesktopEnabled"], out var developerContainer) && developerContainer;
+                TryGetJsonValue<bool>(profile["isClaudeCodeForDesktopEnabled"], out var claudeCodeDesktop) && claudeCodeDesktop;
             var folders = profile["allowedWorkspaceFolders"] as JsonArray;
             return new DesktopLocalConnection(
                 profile["inferenceProvider"]?.GetValue<string>(),
@@ -952,7 +952,7 @@ public sealed class ClaudeConfigurationService
         var preservedEntries = entries
             .OfType<JsonObject>()
             .Where(item => !string.Equals(item["id"]?.GetValue<string>(), DesktopLocalProfileId, StringComparison.OrdinalIgnoreCase))
-            .Select(item => (JsonNode)item.DeepClone())
+            .Select(item => item.DeepClone())
             .ToArray();
         entries = new JsonArray(preservedEntries
         .Concat(new[]
@@ -998,18 +998,18 @@ public sealed class ClaudeConfigurationService
             RestoreOrCleanManagedFile(state, _paths.DesktopDeploymentConfigPath, () => CleanDesktopDeploymentConfig(state));
         // The capture flags are cleared at the end so the next apply records fresh previous
         // values.
-        var orphanedGatewayMetadata = false;
+        var cleanedOrphan = false;
         if (!metadataManaged && MetadataContainsGatewayProfile())
         {
             CleanDesktopLocalMetadata(state);
-            orphanedGatewayMetadata = true;
+            cleanedOrphan = true;
         }
         if (!profileManaged && ProfilePointsToKnownGateway(state.BaseUrl))
         {
             CleanOrphanedDesktopLocalProfile();
-            orphanedGatewayMetadata = true;
+            cleanedOrphan = true;
         }
-        if (_paths.UsesDesktopDeploymentModeFile && !deploymentManaged && (orphanedGatewayMetadata || state.ClaudeDesktopEnabled))
+        if (_paths.UsesDesktopDeploymentModeFile && !deploymentManaged && (cleanedOrphan || state.ClaudeDesktopEnabled))
             CleanDesktopDeploymentConfig(state);
         state.CapturedDesktopLocalAppliedId = false;
         state.PreviousDesktopLocalAppliedId = null;
@@ -1088,14 +1088,14 @@ public sealed class ClaudeConfigurationService
     {
         if (!File.Exists(_paths.DesktopLocalMetadataPath)) return;
         var metadata = LoadObject(_paths.DesktopLocalMetadataPath);
-        string? previousId = null;
+        string? firstRemainingId = null;
         if (metadata["entries"] is JsonArray entries)
         {
             var preserved = entries.OfType<JsonObject>()
                 .Where(item => !string.Equals(item["id"]?.GetValue<string>(), DesktopLocalProfileId, StringComparison.OrdinalIgnoreCase))
-                .Select(item => (JsonNode)item.DeepClone())
+                .Select(item => item.DeepClone())
                 .ToArray();
-            previousId = preserved.OfType<JsonObject>().FirstOrDefault(item => !string.IsNullOrWhiteSpace(item["id"]?.GetValue<string>()))?["id"]?.GetValue<string>();
+            firstRemainingId = preserved.OfType<JsonObject>().FirstOrDefault(item => !string.IsNullOrWhiteSpace(item["id"]?.GetValue<string>()))?["id"]?.GetValue<string>();
             metadata["entries"] = new JsonArray(preserved);
         }
         if (string.Equals(metadata["appliedId"]?.GetValue<string>(), DesktopLocalProfileId, StringComparison.OrdinalIgnoreCase))
@@ -1103,7 +1103,7 @@ public sealed class ClaudeConfigurationService
             var restoredId = !string.IsNullOrWhiteSpace(state.PreviousDesktopLocalAppliedId) &&
                              !string.Equals(state.PreviousDesktopLocalAppliedId, DesktopLocalProfileId, StringComparison.OrdinalIgnoreCase)
                 ? state.PreviousDesktopLocalAppliedId
-                : previousId;
+                : firstRemainingId;
             if (string.IsNullOrWhiteSpace(restoredId)) metadata.Remove("appliedId");
             else metadata["appliedId"] = restoredId;
         }
@@ -1522,7 +1522,7 @@ public sealed class ClaudeConfigurationService
 
             var cleaned = variables.OfType<JsonObject>()
                 .Where(item => !IdeEnvironmentNames.Contains(item["name"]?.GetValue<string>() ?? string.Empty))
-                .Select(item => (JsonNode)item.DeepClone())
+                .Select(item => item.DeepClone())
                 .ToList();
             if (cleaned.Count == 0)
                 root.Remove("claudeCode.environmentVariables");
@@ -1574,7 +1574,7 @@ public sealed class ClaudeConfigurationService
         {
             var cleaned = variables.OfType<JsonObject>()
                 .Where(item => !IsManagedIdeEnvironmentValue(managedValues, item))
-                .Select(item => (JsonNode)item.DeepClone())
+                .Select(item => item.DeepClone())
                 .ToList();
             foreach (var (name, value) in previousValues)
             {
@@ -1833,7 +1833,7 @@ public sealed class ClaudeConfigurationService
     /// <summary>
     /// Fixed id, so our profile can be recognised across runs and by orphan detection.
     /// </summary>
-    private const string DesktopLocalProfileId = "3d675f4e-750f-4d17-b54d-5c7a5e7a1007";
+    private const string DesktopLocalProfileId = ConfigurationPaths.GatewayProfileId;
     private const string DesktopLocalProfileName = "Claude Gateway";
 
     private static readonly string[] KnownGatewayHosts = { "gateway-primary.example", "gateway-secondary.example" };
