@@ -58,7 +58,7 @@ public sealed partial class MainWindow
 
     private GatewayConfiguration ReadConfiguration()
     {
-        var configuration = new GatewayConfiguration
+        return new GatewayConfiguration
         {
             BaseUrl = BaseUrlText.Text ?? string.Empty,
             ApiKey = ApiKeyText.Text ?? string.Empty,
@@ -72,7 +72,6 @@ public sealed partial class MainWindow
             ImportDesktopHistory = ImportHistoryToggle.IsChecked == true,
             WorkspaceFolders = _state.WorkspaceFolders
         };
-        return configuration;
     }
 
     private void SetSelectedModel(string model)
@@ -101,14 +100,14 @@ public sealed partial class MainWindow
         var expectedMcp = _codex.GetMcpConfiguration();
         // Each clause short-circuits, so a client whose WasEnabled is false counts as configured
         // and its IsConfigured is never called.
-        var external = (!_antigravity.WasEnabled() || _antigravity.IsConfigured(expected))
+        var externalHealthy = (!_antigravity.WasEnabled() || _antigravity.IsConfigured(expected))
             && (!_codex.WasEnabled() || _codex.IsConfigured(expected, _codex.WasGatewayEnabled(), expectedMcp))
             && (!_openCode.WasEnabled() || _openCode.IsConfigured(expected))
             && (!_hermes.WasEnabled() || _hermes.IsConfigured(expected));
         // Reports activated only when the base snapshot is activated and every external client
         // that was enabled is configured for the expected URL. A client that was never enabled
         // does not block activation.
-        return snapshot with { Activated = snapshot.Activated && external };
+        return snapshot with { Activated = snapshot.Activated && externalHealthy };
     }
 
     private async Task DeactivateExternalClientsAsync()

@@ -12,7 +12,7 @@ public partial class MainWindow
         // Set only once the Claude settings have been written. The catch rolls back only when this
         // is true, so a failure during validation or while closing apps leaves the files
         // untouched.
-        var transactionFinished = false;
+        var configurationWritten = false;
         // Counted outside the try, so the catch can start again the apps this run closed.
         int desktopClosedProcesses = 0, codexClosedProcesses = 0, antigravityClosedProcesses = 0, antigravityIdeClosedProcesses = 0;
         try
@@ -90,7 +90,7 @@ public partial class MainWindow
             SetBusy(true, "Gravando configurações locais com backup automático...");
             await _configuration.ApplyAsync(configuration, true);
             // From here on, any exception rolls back every target in the catch block.
-            transactionFinished = true;
+            configurationWritten = true;
             MacFilePermissionService.Protect(_paths);
             if (configureAntigravity)
             {
@@ -130,8 +130,8 @@ public partial class MainWindow
             _state = _configuration.LoadState();
             _dirty = false;
             var inspection = InspectConfiguration();
-            // Throwing here reaches the catch with the transaction finished, which reverts all
-            // targets.
+            // Throwing here reaches the catch after the configuration was written, which reverts
+            // all targets.
             if (!inspection.Activated) throw new InvalidOperationException("A configuração foi revertida porque um dos destinos não confirmou os valores gravados.");
             // History is imported only after every target has confirmed its values.
             if (configuration.ClaudeDesktopEnabled && configuration.ImportDesktopHistory)
@@ -155,7 +155,7 @@ public partial class MainWindow
         }
         catch (Exception exception)
         {
-            if (transactionFinished)
+            if (configurationWritten)
             {
                 try
                 {
@@ -165,7 +165,7 @@ public partial class MainWindow
                     await DeactivateExternalClientsAsync();
                     _state = _configuration.LoadState();
                     _dirty = false;
-                    UpdateConnectionVisual(InspectConfiguration(), default(bool?));
+                    UpdateConnectionVisual(InspectConfiguration());
                     UpdateApplyButton();
                 }
                 catch { }

@@ -686,7 +686,7 @@ public sealed partial class MainWindow : Window {
   /// <summary>
   /// Stands where the XAML loader would: BuildLayout creates and names every control.
   /// </summary>
-  private void InitializeComponent(bool loadXaml) => BuildLayout();
+  private void InitializeComponent() => BuildLayout();
 
   // The named controls, each found in the name scope that BuildLayout attaches to the window.
   private TextBox ApiKeyText => this.Get<TextBox>(nameof(ApiKeyText));

@@ -205,7 +205,7 @@ public sealed partial class MainWindow : Window
                     await DeactivateExternalClientsAsync();
                     _state = _configuration.LoadState();
                     _dirty = false;
-                    UpdateConnectionVisual(InspectConfiguration(), default(bool?));
+                    UpdateConnectionVisual(InspectConfiguration());
                     UpdateApplyButton();
                 }
                 catch

@@ -9,10 +9,6 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using ClaudeGatewayConfigurator.Models;
 using ClaudeGatewayConfigurator.Services;
-using TextBoxControl = Avalonia.Controls.TextBox;
-using TextBlockControl = Avalonia.Controls.TextBlock;
-using ButtonControl = Avalonia.Controls.Button;
-using ShapeEllipse = Avalonia.Controls.Shapes.Ellipse;
 
 namespace ClaudeGatewayConfigurator;
 
@@ -442,7 +438,7 @@ public sealed partial class MainWindow : Window
 
             switch (logical)
             {
-                case TextBlockControl tb:
+                case TextBlock tb:
                     if (string.IsNullOrEmpty(tb.Text) || tb.Parent is ContentControl { Content: string }) break;
                     // The first non-empty text seen is cached as the Portuguese original, and
                     // every later pass translates from that cache. Because Tr returns its input
@@ -452,7 +448,7 @@ public sealed partial class MainWindow : Window
                     tb.Text = Tr(_ptTextMap[tb]);
                     break;
 
-                case ButtonControl b when b.Content is string s && !string.IsNullOrEmpty(s):
+                case Button b when b.Content is string s && !string.IsNullOrEmpty(s):
                     if (!_ptTextMap.ContainsKey(b)) _ptTextMap[b] = s;
                     b.Content = Tr(_ptTextMap[b]);
                     break;
@@ -484,7 +480,7 @@ public sealed partial class MainWindow : Window
         UpdateFolderSubtitle();
         // Live-translated status/diagnostic surfaces: refresh content that
         // is generated at runtime as well.
-        UpdateConnectionVisual(InspectConfiguration(), default(bool?));
+        UpdateConnectionVisual(InspectConfiguration());
         UpdateApplyButton();
         UpdateReview();
         if (_historyPreview is null) ResetHistoryAnalysis();
@@ -523,11 +519,11 @@ public sealed partial class MainWindow : Window
     {
         // The named controls must exist before the services are built and before any handler
         // touches them.
-        InitializeComponent(true);
+        InitializeComponent();
         _paths = ConfigurationPaths.CreateDefault();
         var environment = new MacUserEnvironment();
         _configuration = new ClaudeConfigurationService(_paths, environment, new NoopClaudePolicyStore());
-        _antigravity = new AntigravityConfigurationService(_paths, environment, null);
+        _antigravity = new AntigravityConfigurationService(_paths, environment);
         _codex = new CodexConfigurationService(_paths, environment);
         _openCode = new OpenCodeConfigurationService(_paths);
         _hermes = new HermesConfigurationService(_paths);
@@ -571,7 +567,7 @@ public sealed partial class MainWindow : Window
         // The snapshot is taken again after the fields are filled. This fresh snapshot drives the
         // visual and the dirty flag.
         snapshot = InspectConfiguration();
-        UpdateConnectionVisual(snapshot, default(bool?));
+        UpdateConnectionVisual(snapshot);
         UpdateTargetAvailability();
         // The saved state may say activated while the files on disk no longer do. In that case the
         // window starts dirty, so Apply re-applies instead of taking the deactivate branch.
@@ -666,12 +662,10 @@ public sealed partial class MainWindow : Window
             _state = _configuration.LoadState();
             _dirty = false;
             ShowStatus("Conexão desativada. Backups restaurados e conversas preservadas.", true);
-            UpdateConnectionVisual(InspectConfiguration(), default(bool?));
+            UpdateConnectionVisual(InspectConfiguration());
             UpdateTargetAvailability();
             UpdateApplyButton();
             UpdateReview();
-            // This return still runs the finally block, so the busy state is always cleared.
-            return;
         }
         catch (Exception exception)
         {
@@ -718,7 +712,7 @@ public sealed partial class MainWindow : Window
         try
         {
             SetBusy(true, "Reiniciando o App Claude...");
-            await _mac.RestartClaudeDesktopAsync(true);
+            await _mac.RestartClaudeDesktopAsync();
             ShowStatus("App Claude reiniciado com sucesso.", true);
         }
         catch (Exception exception)
