@@ -353,14 +353,14 @@ public sealed class AntigravityConfigurationService
     {
         // A shell home override forces rc-file management even on Windows. The in-memory
         // environment type never touches real shell files.
-        return !string.IsNullOrWhiteSpace(_unixShellHomeOverride) || !OperatingSystem.IsWindows() && _environment.GetType().Name != "MemoryUserEnvironment";
+        return !string.IsNullOrWhiteSpace(_unixShellHomeOverride) || !OperatingSystem.IsWindows() && _environment.GetType().Name != nameof(MemoryUserEnvironment);
     }
 
     private bool ShouldManageMacLaunchctl()
     {
         // launchctl is skipped when a home override is set, so redirected runs never change the
         // real session.
-        return OperatingSystem.IsMacOS() && string.IsNullOrWhiteSpace(_unixShellHomeOverride) && _environment.GetType().Name != "MemoryUserEnvironment";
+        return OperatingSystem.IsMacOS() && string.IsNullOrWhiteSpace(_unixShellHomeOverride) && _environment.GetType().Name != nameof(MemoryUserEnvironment);
     }
 
     private IEnumerable<string> UnixShellRcFiles()
@@ -390,7 +390,7 @@ public sealed class AntigravityConfigurationService
             if (!envValues.TryGetValue(name, out var value)) continue;
             block.Add($"export {name}={ShellSingleQuote(value)}");
         }
-        var block2 = "\n" + string.Join("\n", block) + "\n";
+        var blockText = "\n" + string.Join("\n", block) + "\n";
         foreach (var rc in UnixShellRcFiles())
         {
             Directory.CreateDirectory(Path.GetDirectoryName(rc)!);
@@ -402,7 +402,7 @@ public sealed class AntigravityConfigurationService
             var content = string.Join('\n', cleaned).TrimEnd('\n');
             // The leading newline separates the block from existing content. It is dropped when
             // the file would otherwise begin with a blank line.
-            var updated = string.IsNullOrEmpty(content) ? block2.TrimStart('\n') : content + block2;
+            var updated = string.IsNullOrEmpty(content) ? blockText.TrimStart('\n') : content + blockText;
             File.WriteAllText(rc, updated, new UTF8Encoding(false));
         }
     }

@@ -28,7 +28,7 @@ public sealed class CodexConfigurationService
     }
     // Fora do Windows a chave é exportada no ~/.zshrc e ~/.bashrc como
     // KIRO_PROXY_API_KEY.
-    private const string MacExportMarker = "export KIRO_PROXY_API_KEY=";
+    private const string MacExportMarker = $"export {EnvKey}=";
     private const string MacExportComment = "# Codex CLI (Claude Gateway)";
     private const string GeneratedHeader = "# Gerado pelo Claude Gateway";
 
@@ -77,7 +77,7 @@ public sealed class CodexConfigurationService
             // This is a plain text match against the line ApplyAsync writes, so a hand-formatted
             // equivalent line is not recognised.
             return (!gatewayEnabled ||
-                    content.Contains("[model_providers.kiroproxy]", StringComparison.Ordinal) &&
+                    content.Contains($"[model_providers.{ProviderId}]", StringComparison.Ordinal) &&
                     content.Contains($"base_url = \"{NormalizeOpenAiBaseUrl(expectedBaseUrl)}\"", StringComparison.Ordinal)) &&
                    (mcp is null || content.Contains(McpTableStart(mcp), StringComparison.Ordinal));
         }

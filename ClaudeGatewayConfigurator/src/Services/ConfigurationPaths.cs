@@ -174,12 +174,11 @@ public sealed record ConfigurationPaths(
         var antigravityIdePath = FindExecutableInPath("antigravity-ide");
         var antigravityLegacyExecutable = FindExecutableInPath("antigravity");
         antigravityIdePath ??= IsLinuxAntigravityIdeExecutable(antigravityLegacyExecutable) ? antigravityLegacyExecutable : null;
-        var antigravityPath = antigravityIdePath;
         var antigravityAppPath = IsLinuxAntigravityIdeExecutable(antigravityLegacyExecutable) ? null : antigravityLegacyExecutable;
         // App-only means no IDE was found but the app was, which stops a leftover settings folder
         // from making HasAntigravityIde true.
-        var antigravity2AppOnly = antigravityPath is null && antigravityAppPath is not null;
-        var antigravitySettings = ResolveAntigravitySettingsPath(xdgConfig, antigravityPath, antigravity2AppOnly);
+        var antigravity2AppOnly = antigravityIdePath is null && antigravityAppPath is not null;
+        var antigravitySettings = ResolveAntigravitySettingsPath(xdgConfig, antigravityIdePath, antigravity2AppOnly);
         // Only the Linux defaults set UsesDesktopDeploymentModeFile.
         return new ConfigurationPaths(
             Path.Combine(xdgConfig, "Claude", "claude_desktop_config.json"),
@@ -194,7 +193,7 @@ public sealed record ConfigurationPaths(
             Path.Combine(claudeSupport, "claude_desktop_config.json"),
             UsesDesktopDeploymentModeFile: true,
             AntigravitySettings: antigravitySettings,
-            AntigravityInstallation: antigravityPath,
+            AntigravityInstallation: antigravityIdePath,
             CursorSettings: Path.Combine(xdgConfig, "Cursor", "User", "settings.json"),
             CodexConfig: Path.Combine(home, ".codex", "config.toml"),
             OpenCodeConfig: Path.Combine(xdgConfig, "opencode", "opencode.json"),

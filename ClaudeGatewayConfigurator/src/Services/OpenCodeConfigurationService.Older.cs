@@ -119,8 +119,7 @@ public sealed class OpenCodeConfigurationService
 
         // Resetting the whole state makes the next apply take a fresh backup of whatever the user
         // has then.
-        state = new OpenCodeState();
-        SaveState(state);
+        SaveState(new OpenCodeState());
         return Task.CompletedTask;
     }
 

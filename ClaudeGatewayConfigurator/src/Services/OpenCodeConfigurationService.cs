@@ -160,8 +160,7 @@ public sealed class OpenCodeConfigurationService
 
         // Resetting the whole state clears Captured, so the next apply takes a fresh backup and
         // snapshot instead of reusing this one.
-        state = new OpenCodeState();
-        SaveState(state);
+        SaveState(new OpenCodeState());
         return Task.CompletedTask;
     }
 
