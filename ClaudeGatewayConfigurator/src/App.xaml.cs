@@ -35,13 +35,13 @@ public partial class App : Application
 
     private void Shutdown(int exitCode = 0) => _desktop!.Shutdown(exitCode);
 
-    private void OnStartup(IClassicDesktopStyleApplicationLifetime e)
+    private void OnStartup(IClassicDesktopStyleApplicationLifetime desktop)
     {
-        if (e.Args.Contains("--self-test", StringComparer.OrdinalIgnoreCase))
+        if (desktop.Args.Contains("--self-test", StringComparer.OrdinalIgnoreCase))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             // Without --output= the log goes to self-test.log in the current directory.
-            var output = e.Args.FirstOrDefault(arg => arg.StartsWith("--output=", StringComparison.OrdinalIgnoreCase))?["--output=".Length..].Trim('"')
+            var output = desktop.Args.FirstOrDefault(arg => arg.StartsWith("--output=", StringComparison.OrdinalIgnoreCase))?["--output=".Length..].Trim('"')
                 ?? Path.Combine(Environment.CurrentDirectory, "self-test.log");
             try
             {
@@ -57,14 +57,14 @@ public partial class App : Application
             return;
         }
 
-        if (e.Args.Contains("--deactivate", StringComparer.OrdinalIgnoreCase) ||
-            e.Args.Contains("--apply", StringComparer.OrdinalIgnoreCase))
+        if (desktop.Args.Contains("--deactivate", StringComparer.OrdinalIgnoreCase) ||
+            desktop.Args.Contains("--apply", StringComparer.OrdinalIgnoreCase))
         {
             // No window is shown here, so the process ends only through the Shutdown calls below,
             // which set the exit code (1 on failure).
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             // Without --output= nothing is written, and the exit code is the only result.
-            var output = e.Args.FirstOrDefault(arg => arg.StartsWith("--output=", StringComparison.OrdinalIgnoreCase))?["--output=".Length..].Trim('"');
+            var output = desktop.Args.FirstOrDefault(arg => arg.StartsWith("--output=", StringComparison.OrdinalIgnoreCase))?["--output=".Length..].Trim('"');
             try
             {
                 var service = new ClaudeConfigurationService(
@@ -73,7 +73,7 @@ public partial class App : Application
                     new NoopClaudePolicyStore());
                 // If both --deactivate and --apply are given, deactivation wins and the apply
                 // arguments are ignored.
-                if (e.Args.Contains("--deactivate", StringComparer.OrdinalIgnoreCase))
+                if (desktop.Args.Contains("--deactivate", StringComparer.OrdinalIgnoreCase))
                 {
                     service.DeactivateAsync().GetAwaiter().GetResult();
                     WriteCommandOutput(output, "DEACTIVATED");
@@ -81,7 +81,7 @@ public partial class App : Application
                     return;
                 }
 
-                var configuration = ReadCommandLineConfiguration(e.Args);
+                var configuration = ReadCommandLineConfiguration(desktop.Args);
                 // The gateway is checked before anything is installed or written, so a wrong URL
                 // or key fails without touching the workstation.
                 var result = new GatewayApiClient(null).TestAsync(configuration.BaseUrl, configuration.ApiKey).GetAwaiter().GetResult();
@@ -117,7 +117,7 @@ public partial class App : Application
             return;
         }
 
-        var renderOutput = e.Args.FirstOrDefault(arg => arg.StartsWith("--render=", StringComparison.OrdinalIgnoreCase));
+        var renderOutput = desktop.Args.FirstOrDefault(arg => arg.StartsWith("--render=", StringComparison.OrdinalIgnoreCase));
         if (renderOutput is not null)
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
