@@ -439,7 +439,7 @@ public sealed partial class MainWindow : Window
             switch (logical)
             {
                 case TextBlock tb:
-                    if (string.IsNullOrEmpty(tb.Text) || tb.Parent is ContentControl { Content: string }) break;
+                    if (string.IsNullOrEmpty(tb.Text) || tb.Parent is ContentControl { Content: string } or ToggleSwitch) break;
                     // The first non-empty text seen is cached as the Portuguese original, and
                     // every later pass translates from that cache. Because Tr returns its input
                     // unchanged in Portuguese, toggling back restores the original. A TextBlock
@@ -459,7 +459,7 @@ public sealed partial class MainWindow : Window
                     break;
 
                 // On/off labels are not cached. They are always rebuilt from the fixed words "Sim"
-                // and "Não".
+                // and "Não", and the TextBlocks that show them are skipped in the TextBlock branch.
                 case ToggleSwitch ts:
                     ts.OnContent = Tr("Sim");
                     ts.OffContent = Tr("Não");

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -56,6 +57,16 @@ public class WindowTests
         return Get<Button>(window, name).GetVisualDescendants().OfType<TextBlock>().Single().Text;
     }
 
+    /// <summary>
+    /// The off label a toggle switch shows on screen, once the UI jobs have run.
+    /// </summary>
+    private static string? ShownOff(Window window, string name)
+    {
+        Dispatcher.UIThread.RunJobs();
+        return Get<ToggleSwitch>(window, name).GetVisualDescendants().OfType<ContentPresenter>()
+            .Single(presenter => presenter.Name == "PART_OffContentPresenter").GetVisualDescendants().OfType<TextBlock>().Single().Text;
+    }
+
     private static string Status(Window window) => Get<TextBlock>(window, "StatusText").Text ?? "";
 
     private static Dictionary<string, string> FilesUnder(string root) =>
@@ -90,9 +101,16 @@ public class WindowTests
         var reopened = new MainWindow();
         reopened.Show();
         Assert.Equal("Início", Shown(reopened, "NavConnect"));
+        Click(reopened, "NavOptions");
+        Assert.Equal("Não", ShownOff(reopened, "DeveloperToggle"));
         Click(reopened, "LangToggleButton");
         Assert.Equal(("Home", "PT"), (Shown(reopened, "NavConnect"), Shown(reopened, "LangToggleButton")));
+        Assert.Equal("No", ShownOff(reopened, "DeveloperToggle"));
         Assert.Equal("en", File.ReadAllText(LocaleFile));
+
+        // The switch's shown label is not cached as a Portuguese original while it reads English.
+        Click(reopened, "LangToggleButton");
+        Assert.Equal("Não", ShownOff(reopened, "DeveloperToggle"));
     }
 
     [AvaloniaFact]
